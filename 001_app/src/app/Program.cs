@@ -17,7 +17,7 @@ class Program
 {
     private static readonly WorkspaceManager Workspace = new();
     private static readonly LicenseService License = new();
-    private static readonly LifecycleGovernor Governor = new();
+    private static readonly LifecycleGovernor Governor = new(TimeSpan.FromSeconds(Workspace.Settings.GetSettings().InactivitySleepSeconds));
     private static readonly Dictionary<string, Process> ActiveProcesses = new();
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
@@ -191,6 +191,7 @@ class Program
                         settings.InactivitySleepSeconds = sleepSeconds;
                     }
                     Workspace.Settings.UpdateSettings(settings);
+                    Governor.InactivityThreshold = TimeSpan.FromSeconds(settings.InactivitySleepSeconds);
                     SendInitPayload();
                     break;
 

@@ -13,12 +13,14 @@ namespace Galvarel.Core.Services
         private readonly Dictionary<string, DateTime> _lastActivityMap = new();
         private readonly HashSet<string> _audioPlayingServices = new();
         private readonly HashSet<string> _suspendedServices = new();
-        private readonly TimeSpan _inactivityThreshold;
+        private TimeSpan _inactivityThreshold;
 
         public event Action<string>? OnServiceShouldSuspend;
         public event Action<string>? OnServiceShouldResume;
 
         public bool AutoSuspendEnabled { get; set; } = true;
+
+        public TimeSpan InactivityThreshold { get => _inactivityThreshold; set => _inactivityThreshold = value; }
 
         public LifecycleGovernor(TimeSpan? inactivityThreshold = null)
         {
