@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -18,7 +19,7 @@ class Program
     private static readonly WorkspaceManager Workspace = new();
     private static readonly LicenseService License = new();
     private static readonly LifecycleGovernor Governor = new(TimeSpan.FromSeconds(Workspace.Settings.GetSettings().InactivitySleepSeconds));
-    private static readonly Dictionary<string, Process> ActiveProcesses = new();
+    private static readonly ConcurrentDictionary<string, Process> ActiveProcesses = new();
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     private static PhotinoWindow? _dashboardWindow;
@@ -337,7 +338,7 @@ class Program
             proc.Exited += (sender, e) =>
             {
                 Console.WriteLine($"[Worker Exited] {service.Name} exited.");
-                ActiveProcesses.Remove(serviceId);
+                ActiveProcesses.TryRemove(serviceId, out _);
                 Workspace.UnregisterRunning(serviceId);
                 PushTelemetryToDashboard();
             };
@@ -365,7 +366,7 @@ class Program
                 Console.WriteLine($"Error terminating process: {ex.Message}");
             }
 
-            ActiveProcesses.Remove(serviceId);
+            ActiveProcesses.TryRemove(serviceId, out _);
             Workspace.UnregisterRunning(serviceId);
             PushTelemetryToDashboard();
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace Galvarel.Core.Services
 {
@@ -30,6 +31,7 @@ namespace Galvarel.Core.Services
         /// <summary>
         /// Registers user interaction / tab selection, immediately updating activity clock.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void RecordActivity(string serviceId)
         {
             _lastActivityMap[serviceId] = DateTime.UtcNow;
@@ -64,6 +66,7 @@ namespace Galvarel.Core.Services
             return _suspendedServices.Contains(serviceId);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public IReadOnlyCollection<string> GetSuspendedServiceIds()
         {
             return _suspendedServices.ToList();
@@ -95,6 +98,7 @@ namespace Galvarel.Core.Services
         /// <summary>
         /// Evaluates active services to find idle instances past their threshold and suspends them.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void CheckInactivity(IEnumerable<string> runningServiceIds)
         {
             if (!AutoSuspendEnabled)

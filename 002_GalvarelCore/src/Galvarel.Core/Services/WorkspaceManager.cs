@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
 using Galvarel.Core.Models;
@@ -8,7 +9,7 @@ public class WorkspaceManager
 {
     private readonly string _baseProfilePath;
     private readonly string _customServicesFile;
-    private readonly Dictionary<string, ServiceDefinition> _runningServices = new();
+    private readonly ConcurrentDictionary<string, ServiceDefinition> _runningServices = new();
     private readonly MemoryTelemetry _telemetry = new();
     private readonly PwaScanner _pwaScanner = new();
     private readonly SettingsService _settingsService = new();
@@ -176,7 +177,7 @@ public class WorkspaceManager
 
     public void UnregisterRunning(string serviceId)
     {
-        if (_runningServices.Remove(serviceId))
+        if (_runningServices.TryRemove(serviceId, out _))
         {
             OnStateChanged?.Invoke();
             _telemetry.CompactMemory();
@@ -190,7 +191,7 @@ public class WorkspaceManager
 
     public TelemetrySnapshot GetTelemetry(IEnumerable<Process>? childProcesses = null)
     {
-        return _telemetry.CalculateSnapshot(_runningServices.Values, childProcesses);
+        return _telemetry.CalculateSnapshot(_runningServices.Values.ToList(), childProcesses);
     }
 
     public void TriggerMemoryCompaction()
