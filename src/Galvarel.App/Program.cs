@@ -10,7 +10,6 @@ using System.Threading;
 using Photino.NET;
 using Galvarel.Core.Models;
 using Galvarel.Core.Services;
-using Galvarel.App;
 
 namespace Galvarel.App;
 
@@ -123,7 +122,7 @@ class Program
             catch { }
         });
 
-        window.Load(new System.Uri(service.Url));
+        window.Load(new Uri(service.Url));
         window.WaitForClose();
     }
 
@@ -383,7 +382,7 @@ class Program
             action = "init",
             services = Workspace.GetAvailableServices(),
             telemetry = telemetry,
-            license = (object)License.GetLicenseStatusPayload(),
+            license = License.GetLicenseStatusPayload(),
             settings = Workspace.Settings.GetSettings(),
             autoSuspend = new
             {
@@ -405,15 +404,12 @@ class Program
         // Update native macOS menu bar status
         MenuBarManager.UpdateSavedRam(telemetry.RamSavedMb);
 
-        var licensePayload = (object)License.GetLicenseStatusPayload();
-        var settings = Workspace.Settings.GetSettings();
-
         var payload = new
         {
             action = "telemetry",
             telemetry = telemetry,
-            license = licensePayload,
-            settings = settings,
+            license = License.GetLicenseStatusPayload(),
+            settings = Workspace.Settings.GetSettings(),
             autoSuspend = new
             {
                 enabled = Governor.AutoSuspendEnabled,

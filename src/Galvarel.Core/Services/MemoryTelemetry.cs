@@ -94,8 +94,7 @@ namespace Galvarel.Core.Services
                     try
                     {
                         // Add a 2-minute buffer before startup to capture helper launch time reliably
-                        var currentProc = _currentProcess.StartTime;
-                        startupLimit = currentProc.AddMinutes(-2);
+                        startupLimit = _currentProcess.StartTime.AddMinutes(-2);
                     }
                     catch { /* Without a start time, no spawn-time filter is applied */ }
 
